@@ -11,6 +11,10 @@ namespace FLEXConvertor
 {
     public partial class App : Application
     {
+        // The running batch's position, read by the progress text of each ffmpeg run.
+        public static int CurrentFileIndex;
+        public static int TotalSelectedFiles;
+
         /// <summary>
         /// Sets process-wide rendering and animation defaults before any window opens; the startup
         /// window comes from StartupUri, so these run first.

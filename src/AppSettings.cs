@@ -15,5 +15,7 @@ namespace FLEXConvertor
         public string DefaultFps { get; set; } = "25";
         public string DefaultRatio { get; set; } = "Original";
         public bool IsDarkMode { get; set; } = true;
+        public string UpdateUrl { get; set; } = AppVersionInfo.UpdateUrl;
+        public string InstallerUrl { get; set; } = AppVersionInfo.InstallerUrl;
     }
 }

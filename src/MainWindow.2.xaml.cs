@@ -1,6 +1,3 @@
-using FLEXConvertor.Audio;
-using FLEXConvertor.Controls;
-using FLEXConvertor.Shot_Change;
 using ImageMagick;
 using LibVLCSharp.Shared;
 using Microsoft.Win32;
@@ -19,7 +16,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using AudioCore = FLEXConvertor.Audio.AudioCoreHelper;
 using Path = System.IO.Path;
 
 namespace FLEXConvertor

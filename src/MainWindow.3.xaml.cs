@@ -110,6 +110,11 @@ namespace FLEXConvertor
                     if (recentErrors.Count > 30)
                         recentErrors.RemoveAt(0);
 
+                    // ffmpeg's own speed figure, e.g. "speed=2.5x", shown beside the progress.
+                    var speedMatch = Regex.Match(line, @"speed=\s*([\d.]+)x");
+                    if (mf != null && speedMatch.Success && double.TryParse(speedMatch.Groups[1].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double speed))
+                        mf.BatchSpeedFactor = speed;
+
                     int rawPercent = ParseProgressPercent(e.Data, effectiveOut);
                     DateTime currentTime = DateTime.Now;
 
@@ -141,15 +146,17 @@ namespace FLEXConvertor
                                 ? (elapsed * (100 - rawPercent) / rawPercent) 
                                 : null;
 
-                            UpdateDetailedStatus(
+                            // Runs on ffmpeg's output thread, so the bar is set through the
+                            // dispatcher, as the slow ticker below does.
+                            Dispatcher.BeginInvoke(new Action(() => UpdateDetailedStatus(
                                 mappedProgress,
                                 fileIdx,
                                 App.TotalSelectedFiles,
-                                mf.FileName,
+                                mf?.FileName ?? processingLabel,
                                 elapsed,
                                 remaining,
-                                mf.BatchSpeedFactor
-                            );
+                                mf?.BatchSpeedFactor
+                            )));
                         }
                     }
                     else

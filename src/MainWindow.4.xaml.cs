@@ -51,6 +51,8 @@ namespace FLEXConvertor
         public bool IsReverseTrim { get; set; }
         public string ThumbnailPath { get; set; }
         public string CustomFileName { get; set; }
+        // The shell's image object cannot be written to JSON, so sessions leave it out.
+        [System.Text.Json.Serialization.JsonIgnore]
         public object CachedThumbnail { get; set; }
         public string OutputFormat { get; set; }
         public string OutputQuality { get; set; }
@@ -69,6 +71,8 @@ namespace FLEXConvertor
         public int CropWidth { get; set; }
         public int CropHeight { get; set; }
         public string CropPreset { get; set; }
+        public string MediaFileId { get; set; } = Guid.NewGuid().ToString();
+        public double? BatchSpeedFactor { get; set; }
         
         /// <summary>
         /// A shallow copy. CachedThumbnail is the same object reference in both instances.

@@ -41,7 +41,7 @@ namespace FLEXConvertor
             {
                 try
                 {
-                    using var response = await _httpClient.GetAsync("https://downloads.example/Free%20Tools%20For%20Windows%20PC/FLEXConvertor/latest.txt", HttpCompletionOption.ResponseHeadersRead);
+                    using var response = await _httpClient.GetAsync(SettingsManager.Load().UpdateUrl, HttpCompletionOption.ResponseHeadersRead);
                     response.EnsureSuccessStatusCode();
 
                     string versionStr = await response.Content.ReadAsStringAsync();
@@ -190,7 +190,7 @@ namespace FLEXConvertor
         {
             using var client = CreateHttpClientForMethod(methodIndex);
 
-            using var response = await client.GetAsync("https://downloads.example/Free%20Tools%20For%20Windows%20PC/FLEXConvertor/FLEXConvertor_Setup.exe", HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+            using var response = await client.GetAsync(SettingsManager.Load().InstallerUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
             response.EnsureSuccessStatusCode();
 
             var totalBytes = response.Content.Headers.ContentLength;

@@ -216,7 +216,7 @@ namespace FLEXConvertor
                     ? "Are you sure you want to delete the selected job?"
                     : $"Are you sure you want to delete the {selectedItems.Count} selected jobs?",
                 "Delete Job(s)", MessageBoxButton.YesNo,
-                yesContent: "Yes, Delete", noContent: "No");
+                okText: "Yes, Delete", noText: "No");
 
             // OK is accepted as well as Yes, so either confirming result deletes.
             if (result == MessageBoxResult.Yes || result == MessageBoxResult.OK)

@@ -8,8 +8,7 @@ using Xunit;
 namespace FLEXConvertor.Tests
 {
     /// <summary>
-    /// The log, the settings and the sessions, all kept under Documents/FLEXConvertor, which on
-    /// Linux is $HOME/FLEXConvertor.
+    /// The log, the settings and the sessions, all kept under Documents/FLEXConvertor.
     /// </summary>
     [Collection("Home")]
     public class DocumentsTests
@@ -18,7 +17,7 @@ namespace FLEXConvertor.Tests
         public void Logger_WritesHeaderAppendsResetsAndStops()
         {
             using var home = new TempHome();
-            string path = Path.Combine(home.Dir, "FLEXConvertor", "FLEXConvertor_Log.txt");
+            string path = Path.Combine(home.Documents, "FLEXConvertor", "FLEXConvertor_Log.txt");
 
             var logger = new Logger();
             Assert.StartsWith("=== FLEXConvertor Log Session: ", File.ReadAllText(path));
@@ -52,7 +51,7 @@ namespace FLEXConvertor.Tests
 
             settings.IsDarkMode = false;
             SettingsManager.Save(settings);
-            Assert.True(File.Exists(Path.Combine(home.Dir, "FLEXConvertor", "settings.json")));
+            Assert.True(File.Exists(Path.Combine(home.Documents, "FLEXConvertor", "settings.json")));
             Assert.False(SettingsManager.Load().IsDarkMode);
         }
 
@@ -84,7 +83,7 @@ namespace FLEXConvertor.Tests
             string sessionPath = Path.Combine(sessionsDir, "Holiday.json");
             var session = new ConversionSession { SessionName = "Holiday", MediaFiles = files.Select(f => f.Clone()).ToList(), OutputFolder = "/out", SavedAt = DateTime.Now };
             File.WriteAllText(sessionPath, JsonSerializer.Serialize(session, new JsonSerializerOptions { WriteIndented = true }));
-            var opened = JsonSerializer.Deserialize<ConversionSession>(File.ReadAllText(Path.Combine(home.Dir, "FLEXConvertor", "Sessions", "Holiday.json")));
+            var opened = JsonSerializer.Deserialize<ConversionSession>(File.ReadAllText(Path.Combine(home.Documents, "FLEXConvertor", "Sessions", "Holiday.json")));
 
             Assert.Equal("Holiday", opened.SessionName);
             Assert.Equal("/out", opened.OutputFolder);

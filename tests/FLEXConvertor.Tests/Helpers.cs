@@ -58,7 +58,8 @@ namespace FLEXConvertor.Tests
     }
 
     /// <summary>
-    /// Points HOME (which MyDocuments follows on Linux) at a temp folder and restores it after.
+    /// Points HOME at a temp folder and restores it after. On Linux MyDocuments is
+    /// $HOME/Documents, and GetFolderPath gives "" while that folder is missing, so it is made here.
     /// </summary>
     internal sealed class TempHome : IDisposable
     {
@@ -66,7 +67,13 @@ namespace FLEXConvertor.Tests
 
         public string Dir { get; } = Directory.CreateTempSubdirectory("flexhome-").FullName;
 
-        public TempHome() => Environment.SetEnvironmentVariable("HOME", Dir);
+        public string Documents => Path.Combine(Dir, "Documents");
+
+        public TempHome()
+        {
+            Environment.SetEnvironmentVariable("HOME", Dir);
+            Directory.CreateDirectory(Documents);
+        }
 
         public void Dispose()
         {

@@ -52,6 +52,9 @@ namespace FLEXConvertor
 
             // Determine overall durations
             double totalVideoSec = 0, imageDurationSec = settings.ImageDuration;
+            // MergeVideoFilesAsync cuts auto trim off both ends of each video, counted by the
+            // dialog's rule: only a clip longer than twice the cut loses it.
+            double AutoTrimmed(double length) => settings.AutoTrim && length > 2.0 * settings.AutoTrimDuration ? length - 2.0 * settings.AutoTrimDuration : length;
             // Expected lengths are computed here instead of probed, so looping and the -t limit
             // can be decided before the encoder runs.
             foreach (var mf in videoFiles)
@@ -65,8 +68,8 @@ namespace FLEXConvertor
                     // A reverse trim keeps everything outside start..end; e.g. a 60 s clip with
                     // start 10 and end 25 gives 60 - 15 = 45 s. An EndTime of zero means the clip
                     // plays to its end.
-                    if (useTrimmed) totalVideoSec += mf.IsReverseTrim ? (dur - (end - start)) : (end - start);
-                    else totalVideoSec += dur;
+                    if (useTrimmed) totalVideoSec += AutoTrimmed(mf.IsReverseTrim ? (dur - (end - start)) : (end - start));
+                    else totalVideoSec += AutoTrimmed(dur);
                 }
             }
             if (settings.Crossfade && videoFiles.Count >= 2)
@@ -82,6 +85,7 @@ namespace FLEXConvertor
                         double end = mf.EndTime > TimeSpan.Zero ? mf.EndTime.TotalSeconds : mf.Duration.TotalSeconds;
                         clipDur = mf.IsReverseTrim ? (clipDur - (end - start)) : (end - start);
                     }
+                    if (mf.MediaType != "Image") clipDur = AutoTrimmed(clipDur);
                     if (clipDur < minClipDur) minClipDur = clipDur;
                 }
                 // The crossfade is capped at half the shortest clip, so two fades never overlap

@@ -254,6 +254,10 @@ namespace FLEXConvertor
                         logger.Log($"ffprobe reported no frame size for {path}", "INFO");
                         return null;
                     }
+                    // ffmpeg turns the picture by the stream's rotation before any filter runs, so
+                    // a quarter turn swaps the stored sides: a 640x360 clip tagged 90 is 360x640.
+                    bool quarterTurn = Math.Abs(GetStreamRotation(vs)) % 180 == 90;
+                    if (quarterTurn) (width, height) = (height, width);
                     mf.OriginalSize = new System.Drawing.Size(width, height);
 
                     double fps = ParseFrameRate(GetJsonString(vs, "r_frame_rate"));
@@ -264,7 +268,7 @@ namespace FLEXConvertor
                     string dar = GetJsonString(vs, "display_aspect_ratio");
                     if (!string.IsNullOrEmpty(dar) && dar != "N/A" && !dar.StartsWith("0:"))
                     {
-                        mf.AspectRatio = dar;
+                        mf.AspectRatio = quarterTurn && dar.Contains(':') ? string.Join(":", Enumerable.Reverse(dar.Split(':'))) : dar;
                     }
                     else if (width > 0 && height > 0)
                     {
@@ -280,6 +284,25 @@ namespace FLEXConvertor
                 logger.Log($"ProbeMediaFile error for {path}: {ex}", "INFO");
                 return null;
             }
+        }
+
+        /// <summary>
+        /// The stream's rotation in degrees: the display matrix's "rotation" in side_data_list, or
+        /// the "rotate" tag that older files carry; 0 when neither is there.
+        /// </summary>
+        private static int GetStreamRotation(JsonElement stream)
+        {
+            if (stream.TryGetProperty("side_data_list", out JsonElement sideData) && sideData.ValueKind == JsonValueKind.Array)
+            {
+                foreach (JsonElement item in sideData.EnumerateArray())
+                {
+                    if (item.TryGetProperty("rotation", out JsonElement rotation) && rotation.ValueKind == JsonValueKind.Number)
+                        return (int)Math.Round(rotation.GetDouble());
+                }
+            }
+            if (stream.TryGetProperty("tags", out JsonElement tags) && int.TryParse(GetJsonString(tags, "rotate"), out int rotate))
+                return rotate;
+            return 0;
         }
 
         private static string GetJsonString(JsonElement element, string name)
@@ -498,6 +521,7 @@ namespace FLEXConvertor
                 }
 
                 UpdateUIState();
+                UpdateNewSizePreview();
             }
             catch (Exception ex)
             {
@@ -663,7 +687,7 @@ namespace FLEXConvertor
                     bool resizable = (mf.MediaType == "Image" || mf.MediaType == "Video") && !isAudioFormat;
                     if (resizable && mf.OriginalSize.Width > 0 && mf.OriginalSize.Height > 0)
                     {
-                        System.Drawing.Size newSize = CalculateNewSize(mf.OriginalSize, mf);
+                        System.Drawing.Size newSize = GetWrittenSize(mf);
                         preview = $"New size: {newSize.Width} x {newSize.Height}";
                     }
                 }
@@ -681,12 +705,25 @@ namespace FLEXConvertor
         }
 
         /// <summary>
-        /// The Converting column of a row: "W x H" for an image, "W x H @ Nfps" for a video.
+        /// The size of the written picture. CalculateNewSize gives the unrotated frame, and a 90°
+        /// turn swaps its sides, as CommandBuilder.NormalizeMediaParams does.
+        /// </summary>
+        private System.Drawing.Size GetWrittenSize(MediaFile mf)
+        {
+            System.Drawing.Size size = CalculateNewSize(mf.OriginalSize, mf);
+            string rotateFlip = mf.OutputRotateFlip ?? "None";
+            return rotateFlip.Contains("90 CW") || rotateFlip.Contains("90 CCW") ? new System.Drawing.Size(size.Height, size.Width) : size;
+        }
+
+        /// <summary>
+        /// The Converting column of a row: "W x H" for an image, "W x H @ Nfps" for a video, and
+        /// "N/A" for a video converted to MP3 or WAV, which writes no picture.
         /// </summary>
         public string GetConvertingSpecs(MediaFile mf)
         {
             if (mf == null) return "";
-            System.Drawing.Size size = CalculateNewSize(mf.OriginalSize, mf);
+            if (mf.OutputFormat == "MP3" || mf.OutputFormat == "WAV") return "N/A";
+            System.Drawing.Size size = GetWrittenSize(mf);
             if (mf.MediaType == "Image")
             {
                 return $"{size.Width} x {size.Height}";

@@ -146,7 +146,9 @@ namespace FLEXConvertor
                 {
                     MediaType = mergeType,
                     OutputPath = outputPath,
-                    OrderedMedia = files,
+                    // Clones, as btnConvert_Click queues them, so later edits in the list do not
+                    // reach a waiting merge.
+                    OrderedMedia = files.Select(f => f.Clone()).ToList(),
                     MergeSettings = settings,
                     UseTrimmed = useTrimmed,
                     MuteVideoAudio = muteVideoAudio,
@@ -251,7 +253,8 @@ namespace FLEXConvertor
         }
 
         /// <summary>
-        /// Clip length as MergeMixedFilesAsync counts it for the crossfade cap.
+        /// Clip length before auto trim, for the crossfade cap; the chunk lengths that cap it
+        /// again count auto trim.
         /// </summary>
         private static double GetMergeClipLength(MediaFile mf, bool useTrimmed, double imageDuration)
         {

@@ -66,6 +66,7 @@ namespace FLEXConvertor
             else
             {
                 UpdateStatus(waiting == 1 ? "Job added to the queue (1 job waiting)." : $"Job added to the queue ({waiting} jobs waiting).");
+                UpdateUIState();
             }
         }
 
@@ -123,6 +124,7 @@ namespace FLEXConvertor
                 _isProcessingQueue = false;
                 ToggleUIForEncoding(false);
                 SetOutputFolderControlsEnabled(true);
+                UpdateUIState();
             }
         }
 
@@ -287,6 +289,7 @@ namespace FLEXConvertor
                 {
                     btnCancel_Click(this, new RoutedEventArgs());
                 }
+                UpdateUIState();
             }
             catch (Exception ex)
             {
@@ -411,11 +414,13 @@ namespace FLEXConvertor
 
         /// <summary>
         /// Being listed by ffmpeg does not mean the hardware and driver are present, so the
-        /// encoder is tried on one real frame.
+        /// encoder is tried on one real frame, with the options the real commands give it at the
+        /// default quality: h264_mf alone passes on its software fallback, but not with
+        /// -hw_encoding 1.
         /// </summary>
         private bool TestVideoEncoder(string ffmpegPath, string encoder)
         {
-            var startInfo = new ProcessStartInfo(ffmpegPath, $"-hide_banner -f lavfi -i color=black:s=256x256:d=0.1 -frames:v 1 -c:v {encoder} -f null -")
+            var startInfo = new ProcessStartInfo(ffmpegPath, $"-hide_banner -f lavfi -i color=black:s=256x256:d=0.1 -frames:v 1 {CommandBuilder.GetHardwareVideoEnc(80, encoder)} -f null -")
             {
                 UseShellExecute = false,
                 RedirectStandardError = true,

@@ -178,7 +178,8 @@ namespace FLEXConvertor
                 btnDuplicate.IsEnabled = hasSelection;
                 btnMoveUp.IsEnabled = hasSelection;
                 btnMoveDown.IsEnabled = hasSelection;
-                btnConvert.IsEnabled = hasSelection;
+                // With nothing selected, Convert runs the jobs waiting in the queue.
+                btnConvert.IsEnabled = hasSelection || GetQueuedJobs().Count > 0;
 
                 // Trim button: enabled only for single Video, Audio or Image selection
                 btnTrimMedia.IsEnabled = false;

@@ -91,6 +91,8 @@ namespace FLEXConvertor
             // An EndTime of zero means "to the end", so the full duration is shown.
             _end = _mediaFile.EndTime <= TimeSpan.Zero ? duration : ClampToDuration(_mediaFile.EndTime, duration);
             chkReverseTrim.IsChecked = _mediaFile.IsReverseTrim;
+            // CommandBuilder.BuildReverseTrim splits the picture stream, so only video offers it.
+            chkReverseTrim.Visibility = _isAudio ? Visibility.Collapsed : Visibility.Visible;
 
             SetViewWindow(0, _durationSeconds);
             ShowPosition(_start.TotalSeconds);
@@ -663,7 +665,7 @@ namespace FLEXConvertor
                 }
                 StartTime = _start;
                 EndTime = _end;
-                IsReverseTrim = chkReverseTrim.IsChecked == true;
+                IsReverseTrim = _isAudio ? _mediaFile.IsReverseTrim : chkReverseTrim.IsChecked == true;
             }
             else
             {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -46,18 +47,18 @@ namespace FLEXConvertor
 
         public bool FadeIn => chkFadeIn.IsChecked ?? false;
         /// <summary>
-        /// Unparsable text falls back to 1 second. Parsing uses the current culture, whereas the
-        /// wheel writes invariant text, so "1.5" can misparse on comma-decimal systems.
+        /// Unparsable text falls back to 1 second. The wheel writes invariant text, so a dot is
+        /// always the decimal mark here; a typed comma is read as one too.
         /// </summary>
-        public double FadeInDuration => double.TryParse(txtFadeInDuration.Text, out double val) ? val : 1.0;
+        public double FadeInDuration => double.TryParse(txtFadeInDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double val) ? val : 1.0;
         public bool FadeOut => chkFadeOut.IsChecked ?? false;
-        public double FadeOutDuration => double.TryParse(txtFadeOutDuration.Text, out double val) ? val : 1.0;
+        public double FadeOutDuration => double.TryParse(txtFadeOutDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double val) ? val : 1.0;
         public bool FadeInIndividual => chkFadeInIndividual.IsChecked ?? false;
-        public double FadeInIndividualDuration => double.TryParse(txtFadeInIndividualDuration.Text, out double val) ? val : 1.0;
+        public double FadeInIndividualDuration => double.TryParse(txtFadeInIndividualDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double val) ? val : 1.0;
         public bool FadeOutIndividual => chkFadeOutIndividual.IsChecked ?? false;
-        public double FadeOutIndividualDuration => double.TryParse(txtFadeOutIndividualDuration.Text, out double val) ? val : 1.0;
+        public double FadeOutIndividualDuration => double.TryParse(txtFadeOutIndividualDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double val) ? val : 1.0;
         public bool Crossfade => chkCrossfade.IsChecked ?? false;
-        public double CrossfadeDuration => double.TryParse(txtCrossfadeDuration.Text, out double val) ? val : 1.0;
+        public double CrossfadeDuration => double.TryParse(txtCrossfadeDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double val) ? val : 1.0;
 
         private void chkCrossfade_Checked(object sender, RoutedEventArgs e)
         {

@@ -100,7 +100,7 @@ namespace FLEXConvertor
                 return $"-c:v libvpx-vp9 -crf {crf} -b:v 0 -pix_fmt yuv420p";
             }
 
-            if (format.ToUpper() == "GIF")
+            if (format.ToUpperInvariant() == "GIF")
             {
                 return "-c:v gif";
             }
@@ -167,7 +167,7 @@ namespace FLEXConvertor
                 return $"-c:v libvpx-vp9 -b:v {br}k -maxrate {br}k -bufsize {br * 2}k -pix_fmt yuv420p";
             }
 
-            if (format.ToUpper() == "GIF")
+            if (format.ToUpperInvariant() == "GIF")
             {
                 return $"-c:v gif";
             }
@@ -343,7 +343,7 @@ namespace FLEXConvertor
             bool encodeAudio = job.HasAudio && !isImage && job.TargetFormat != "PNG Sequence";
             if (encodeAudio) args.Add("-af \"" + BuildAudioFilters() + "\""); else args.Add("-an");
 
-            string actualFormat = ext.Replace(".", "").ToUpper();
+            string actualFormat = ext.Replace(".", "").ToUpperInvariant();
             if (job.TargetFormat == "PNG Sequence") {
                 actualFormat = "PNG SEQUENCE";
             }
@@ -366,14 +366,14 @@ namespace FLEXConvertor
                     if (videoKbps < 150 && encodeAudio) { audioKbps = 64.0; videoKbps = totalBitrateKbps - audioKbps; }
                     if (videoKbps < 50.0) videoKbps = 50.0;
 
-                    args.Add(GetTargetSizeVideoEnc(videoKbps, actualFormat, false, hardwareEncoder));
+                    args.Add(GetTargetSizeVideoEnc(videoKbps, actualFormat, job.KeepAlpha, hardwareEncoder));
                     if (encodeAudio) args.Add(GetTargetSizeAudioEnc(output, audioKbps));
                 } else {
                     args.Add("-vn");
                     args.Add(GetTargetSizeAudioEnc(output, totalBitrateKbps));
                 }
             } else {
-                args.Add(GetVideoEnc(job.Quality, actualFormat, false, hardwareEncoder));
+                args.Add(GetVideoEnc(job.Quality, actualFormat, job.KeepAlpha, hardwareEncoder));
                 if (encodeAudio) args.Add(GetAudioEnc(output, job.Quality));
             }
 
@@ -426,7 +426,7 @@ namespace FLEXConvertor
                 if (videoKbps < 150 && job.HasAudio && job.TargetFormat != "PNG Sequence") { audioKbps = 64.0; videoKbps = totalBitrateKbps - audioKbps; }
                 if (videoKbps < 50.0) videoKbps = 50.0;
 
-                args.Add(GetTargetSizeVideoEnc(videoKbps, Path.GetExtension(output).Replace(".", "").ToUpper(), false, hardwareEncoder));
+                args.Add(GetTargetSizeVideoEnc(videoKbps, Path.GetExtension(output).Replace(".", "").ToUpperInvariant(), job.KeepAlpha, hardwareEncoder));
                 if (job.HasAudio && job.TargetFormat != "PNG Sequence") {
                     args.Add("-map \"[aout]\"");
                     args.Add(GetTargetSizeAudioEnc(output, audioKbps));
@@ -435,7 +435,7 @@ namespace FLEXConvertor
             else {
                 // The extension is passed as is here, so the case-insensitive checks in
                 // GetVideoEnc still match "mp4" or "webm".
-                args.Add(GetVideoEnc(job.Quality, Path.GetExtension(output).Replace(".", ""), false, hardwareEncoder));
+                args.Add(GetVideoEnc(job.Quality, Path.GetExtension(output).Replace(".", ""), job.KeepAlpha, hardwareEncoder));
                 if (job.HasAudio && job.TargetFormat != "PNG Sequence") {
                     args.Add("-map \"[aout]\"");
                     args.Add(GetAudioEnc(output, job.Quality));

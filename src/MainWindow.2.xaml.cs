@@ -406,9 +406,9 @@ namespace FLEXConvertor
                         output = (await proc.StandardOutput.ReadToEndAsync()).Trim();
                         await proc.WaitForExitAsync();
                     }
-                    // Any pixel-format name containing the letter "a" counts as alpha, which the
-                    // "rgba" test is a subset of.
-                    return output.Contains("a") || output.Contains("rgba");
+                    // A pixel-format name containing the letter "a" counts as alpha, as in rgba or
+                    // yuva420p, except the grayscale formats, whose "gray" holds one.
+                    return !output.StartsWith("gray") && output.Contains("a");
                 }
             }
             catch { return false; }
@@ -564,6 +564,15 @@ namespace FLEXConvertor
                     logger?.Log($"Does not fit at original resolution, scaling needed.");
                 }
             }
+            else if (ext == ".png")
+            {
+                // PNG has no quality to search, so it is scaled only when the original does not
+                // fit at the quality it is written with below.
+                image.Quality = bestQuality;
+                using var ms = new System.IO.MemoryStream();
+                image.Write(ms, fmt);
+                needsScaling = ms.Length > maxBytes;
+            }
             else
             {
                 needsScaling = true;
@@ -583,8 +592,8 @@ namespace FLEXConvertor
                     {
                         uint tw = (uint)Math.Round(image.Width * midScale), th = (uint)Math.Round(image.Height * midScale);
                         // A size under 16 pixels on either side counts as too small, so the range
-                        // moves down toward it without encoding.
-                        if (tw < 16 || th < 16) { maxScale = midScale; continue; }
+                        // moves up, away from it, without encoding.
+                        if (tw < 16 || th < 16) { minScale = midScale; continue; }
                         tempClone.Resize(tw, th);
                         tempClone.Quality = fixedQ;
                         using (var ms = new System.IO.MemoryStream()) {

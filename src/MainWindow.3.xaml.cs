@@ -123,8 +123,9 @@ namespace FLEXConvertor
                     int fileIdx = Math.Min(App.CurrentFileIndex + 1, App.TotalSelectedFiles);
 
                     // rawPercent is -1 for non-progress lines, so those lines always fall through
-                    // to the time-only update below.
-                    if (rawPercent > lastPercent)
+                    // to the time-only update below. lastPercent holds a mapped value, so only the
+                    // mapped one below is compared with it.
+                    if (rawPercent >= 0)
                     {
                         double phasePercent = rawPercent / 100.0;
                         // Maps the file's 0-100 onto this phase's range. Example: phaseStart 50,
@@ -331,7 +332,8 @@ namespace FLEXConvertor
         private int ParseProgressPercent(string line, TimeSpan total)
         {
             var match = _ffmpegProgressRegex.Match(line);
-            if (!match.Success)
+            // Without a known length there is nothing to measure against.
+            if (!match.Success || total <= TimeSpan.Zero)
                 return -1; // Not a progress line
 
             int hours = int.Parse(match.Groups[1].Value);
@@ -382,7 +384,7 @@ namespace FLEXConvertor
                 
                 if (estimatedRemaining.HasValue)
                 {
-                    statusText += $"Remaining: {estimatedRemaining.Value:mm\\:ss} | ";
+                    statusText += $"Remaining: {estimatedRemaining.Value:hh\\:mm\\:ss} | ";
                 }
                 
                 statusText += $"{fileDetails}:  File {currentFile}/{totalFiles}";

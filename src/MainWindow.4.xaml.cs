@@ -336,9 +336,9 @@ namespace FLEXConvertor
                         seqDirName = Path.GetFileNameWithoutExtension(mf.FileName) + "_" + timeStamp + "_Seq";
                     }
 
-                    string seqDirPath = Path.Combine(categoryFolder, seqDirName);
-                    Directory.CreateDirectory(seqDirPath);
-                    outputPath = Path.Combine(seqDirPath, "frame_%04d.png");
+                    // The folder is the output until the conflict handling below has settled its
+                    // name; the frame pattern is added after that.
+                    outputPath = Path.Combine(categoryFolder, seqDirName);
                 }
                 else
                 {
@@ -358,7 +358,8 @@ namespace FLEXConvertor
                     outputPath = Path.Combine(categoryFolder, customFileName);
                 }
 
-                if (File.Exists(outputPath))
+                // Path.Exists also finds an existing PNG sequence folder.
+                if (Path.Exists(outputPath))
                 {
                     string curFileName = Path.GetFileNameWithoutExtension(outputPath);
                     string curExt = Path.GetExtension(outputPath);
@@ -378,7 +379,7 @@ namespace FLEXConvertor
                             // becomes "clip (1).mp4", then "clip (2).mp4".
                             int counter = 1;
                             string newPath = outputPath;
-                            while (File.Exists(newPath))
+                            while (Path.Exists(newPath))
                             {
                                 newPath = Path.Combine(categoryFolder, $"{curFileName} ({counter}){curExt}");
                                 counter++;
@@ -397,7 +398,7 @@ namespace FLEXConvertor
                     {
                         // For auto-generated files, append _Converted
                         string convertedPath = Path.Combine(categoryFolder, $"{curFileName}_Converted{curExt}");
-                        if (File.Exists(convertedPath))
+                        if (Path.Exists(convertedPath))
                         {
                             var res = CustomMessageBox.Show(this, $"The converted file '{Path.GetFileName(convertedPath)}' already exists.\n\nChoose an action:", "File Conflict",
                                 MessageBoxButton.YesNoCancel, "Overwrite", "Add Counter", "Cancel");
@@ -412,7 +413,7 @@ namespace FLEXConvertor
                                 int counter = 1;
                                 string newPath = convertedPath;
                                 string baseName = $"{curFileName}_Converted";
-                                while (File.Exists(newPath))
+                                while (Path.Exists(newPath))
                                 {
                                     newPath = Path.Combine(categoryFolder, $"{baseName} ({counter}){curExt}");
                                     counter++;
@@ -432,13 +433,19 @@ namespace FLEXConvertor
                     }
                 }
 
+                if (format == "PNG Sequence")
+                {
+                    Directory.CreateDirectory(outputPath);
+                    outputPath = Path.Combine(outputPath, "frame_%04d.png");
+                }
+
                 // Status and progress are reset only after the name is settled, so a conflict
                 // cancelled by the user never shows Processing.
                 if (item != null) item.Status = "Processing";
                 UpdateProgressBar(0);
 
                 int selectedQuality = 80;
-                int.TryParse(mf.OutputQuality ?? "80", out selectedQuality);
+                if (!int.TryParse(mf.OutputQuality ?? "80", out selectedQuality)) selectedQuality = 80;
 
                 await HasAlphaChannel(mf.FilePath);
                 string rotateFlip = mf.OutputRotateFlip ?? "None";

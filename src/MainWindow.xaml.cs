@@ -511,14 +511,16 @@ namespace FLEXConvertor
                 }
 
                 var movedRows = new List<MediaFileRowItem>();
+                // A row at the top or bottom, or next to a selected row that stayed, is left where
+                // it is and stays selected, so adjacent selected rows keep their order.
+                int blockedIndex = direction > 0 ? mediaRows.Count : -1;
                 foreach (var pair in indices)
                 {
                     int oldIndex = pair.Index;
                     int newIndex = oldIndex + direction;
-                    // A row already at the top or bottom is left where it is.
-                    if (newIndex < 0 || newIndex >= mediaRows.Count) continue;
-
                     var item = mediaRows[oldIndex];
+                    if (newIndex == blockedIndex) { blockedIndex = oldIndex; movedRows.Add(item); continue; }
+
                     mediaRows.RemoveAt(oldIndex);
                     mediaRows.Insert(newIndex, item);
 
@@ -529,8 +531,8 @@ namespace FLEXConvertor
                     movedRows.Add(item);
                 }
 
-                // Removing and reinserting drops the rows from the selection, so the moved rows
-                // are selected again.
+                // Removing and reinserting drops the rows from the selection, so the rows are
+                // selected again.
                 listViewMedia.SelectedItems.Clear();
                 foreach (var row in movedRows)
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -596,7 +597,7 @@ namespace FLEXConvertor
             if (chkCrossfade != null && chkCrossfade.IsChecked == true && (videoCount + imageCount >= 2))
             {
                 double xf = 1.0;
-                if (txtCrossfadeDuration != null && double.TryParse(txtCrossfadeDuration.Text, out double val))
+                if (txtCrossfadeDuration != null && double.TryParse(txtCrossfadeDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
                 {
                     xf = val;
                 }
@@ -623,7 +624,7 @@ namespace FLEXConvertor
             if (chkCrossfade != null && chkCrossfade.IsChecked == true && audioCount >= 2)
             {
                 double xf = 1.0;
-                if (txtCrossfadeDuration != null && double.TryParse(txtCrossfadeDuration.Text, out double val))
+                if (txtCrossfadeDuration != null && double.TryParse(txtCrossfadeDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
                 {
                     xf = val;
                 }
@@ -680,9 +681,9 @@ namespace FLEXConvertor
         /// Duration text that does not parse counts as 1 s. The same rule applies to every fade and
         /// crossfade duration below.
         /// </summary>
-        public double FadeInDuration { get { if (double.TryParse(txtFadeInDuration.Text, out double v)) return v; return 1.0; } }
+        public double FadeInDuration { get { if (double.TryParse(txtFadeInDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double v)) return v; return 1.0; } }
         public bool FadeOut => chkFadeOut.IsChecked == true;
-        public double FadeOutDuration { get { if (double.TryParse(txtFadeOutDuration.Text, out double v)) return v; return 1.0; } }
+        public double FadeOutDuration { get { if (double.TryParse(txtFadeOutDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double v)) return v; return 1.0; } }
         public bool AutoTrim => chkAutoTrim.IsChecked == true;
         public double AutoTrimDuration => sliderAutoTrim.Value;
 
@@ -694,10 +695,10 @@ namespace FLEXConvertor
         public bool FadeOutIndividual => false;
         public double FadeOutIndividualDuration => 1.0;
         public bool FadeInOutIndividual => chkFadeInOutIndividual.IsChecked == true;
-        public double FadeInOutIndividualDuration { get { if (double.TryParse(txtFadeInOutIndividualDuration.Text, out double v)) return v; return 1.0; } }
+        public double FadeInOutIndividualDuration { get { if (double.TryParse(txtFadeInOutIndividualDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double v)) return v; return 1.0; } }
 
         public bool Crossfade => chkCrossfade.IsChecked == true;
-        public double CrossfadeDuration { get { if (double.TryParse(txtCrossfadeDuration.Text, out double v)) return v; return 1.0; } }
+        public double CrossfadeDuration { get { if (double.TryParse(txtCrossfadeDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double v)) return v; return 1.0; } }
 
         /// <summary>
         /// Crossfade and per-clip fades exclude each other, so checking one clears the other. The

@@ -151,7 +151,9 @@ namespace FLEXConvertor
                     logger.Log($"Update download succeeded using Method {methodIndex}.", "INFO");
                     return;
                 }
-                catch (OperationCanceledException)
+                // A client timeout is also an OperationCanceledException; only the caller's own
+                // cancellation stops the fallback methods.
+                catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
                 {
                     logger.Log("Update download was cancelled by user.", "INFO");
                     throw;

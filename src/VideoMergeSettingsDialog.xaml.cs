@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -432,7 +433,7 @@ namespace FLEXConvertor
             get {
                 // Text that does not parse falls back to 1 second. A parsed value is returned as
                 // is, including zero or negative values.
-                if (double.TryParse(txtFadeInOutIndividualDuration.Text, out double d)) return d;
+                if (double.TryParse(txtFadeInOutIndividualDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) return d;
                 return 1.0;
             }
         }
@@ -461,7 +462,7 @@ namespace FLEXConvertor
         public double FadeInDuration
         {
             get {
-                if (double.TryParse(txtFadeInDuration.Text, out double d)) return d;
+                if (double.TryParse(txtFadeInDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) return d;
                 return 1.0;
             }
         }
@@ -470,7 +471,7 @@ namespace FLEXConvertor
         public double FadeOutDuration
         {
             get {
-                if (double.TryParse(txtFadeOutDuration.Text, out double d)) return d;
+                if (double.TryParse(txtFadeOutDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) return d;
                 return 1.0;
             }
         }
@@ -479,7 +480,7 @@ namespace FLEXConvertor
         public double CrossfadeDuration
         {
             get {
-                if (double.TryParse(txtCrossfadeDuration.Text, out double d)) return d;
+                if (double.TryParse(txtCrossfadeDuration.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) return d;
                 return 1.0;
             }
         }

@@ -177,10 +177,10 @@ namespace FLEXConvertor
                     if (MediaPlayer.IsPlaying)
                         MediaPlayer.Stop();
                     
-                    // The previous media is released before replacement; the player does not own
-                    // it once swapped.
+                    // The getter hands back its own reference, released here. The player keeps
+                    // its own reference to the media it is given, so this one is released once set.
                     MediaPlayer.Media?.Dispose();
-                    var media = new Media(_libVLC, new Uri(filePath));
+                    using var media = new Media(_libVLC, new Uri(filePath));
                     if (isAudioOnly)
                         media.AddOption(":no-video");
                     MediaPlayer.Media = media;

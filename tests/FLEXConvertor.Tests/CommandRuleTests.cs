@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using Xunit;
 
@@ -78,6 +79,28 @@ namespace FLEXConvertor.Tests
         public void AudioCodec_FollowsOutputExtension(string output, string expected)
         {
             Assert.StartsWith(expected, CommandBuilder.GetAudioEnc(output, 80));
+        }
+
+        [Fact]
+        public void GifOutput_UnderTurkishCulture_UsesGifEncoder()
+        {
+            // Turkish upper-cases "i" to a dotted capital, which must not hide the GIF branch.
+            string input = Path.GetTempFileName();
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+                var job = new ProcessingJob { InputFilePath = input, MediaType = "Video", TargetFormat = "GIF" };
+                Assert.Contains("-c:v gif ", CommandBuilder.BuildFFmpegArgs(job, "out.gif"));
+                job.IsReverseTrim = true;
+                job.EndTime = TimeSpan.FromSeconds(1);
+                Assert.Contains("-c:v gif ", CommandBuilder.BuildFFmpegArgs(job, "out.gif"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                File.Delete(input);
+            }
         }
 
         [Fact]

@@ -54,6 +54,18 @@ namespace FLEXConvertor.Tests
         }
 
         [Fact]
+        public void Convert_KeepAlphaToMov_EncodesProResWithAlpha()
+        {
+            using var dir = new MediaDir();
+            var job = new ProcessingJob { InputFilePath = dir.Png(), MediaType = "Image", Width = 320, Height = 240, Fps = 25, KeepAlpha = true, TargetFormat = "MOV" };
+
+            string output = Convert(job, dir.PathOf("alpha.mov"));
+
+            // ProRes 4444 with an alpha plane; the decoder reports it at 12 bits.
+            Assert.StartsWith("prores,yuva444p", MediaDir.Run("ffprobe", $"-v error -select_streams v:0 -show_entries stream=codec_name,pix_fmt -of csv=p=0 \"{output}\""));
+        }
+
+        [Fact]
         public void ExtractAudio_ToMp3_KeepsOnlyTheAudio()
         {
             using var dir = new MediaDir();

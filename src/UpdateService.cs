@@ -55,9 +55,9 @@ namespace FLEXConvertor
                     // Strip any whitespace/newlines
                     versionStr = versionStr.Trim();
 
-                    if (!Version.TryParse("9.18", out var currentVersion))
+                    if (!Version.TryParse(AppVersionInfo.CurrentVersion, out var currentVersion))
                     {
-                        result.ErrorMessage = "Invalid current version: 9.18";
+                        result.ErrorMessage = $"Invalid current version: {AppVersionInfo.CurrentVersion}";
                         return result;
                     }
 

@@ -169,7 +169,7 @@ namespace FLEXConvertor
 
             if (format.ToUpperInvariant() == "GIF")
             {
-                return $"-c:v gif";
+                return "-c:v gif";
             }
 
             if (!string.IsNullOrWhiteSpace(hardwareEncoder))
@@ -379,7 +379,7 @@ namespace FLEXConvertor
 
             // Moves the MP4/MOV index to the front of the file so playback can start before the
             // whole file is read.
-            args.Add("-movflags +faststart");
+            args.Add("-movflags " + MOVFLAGS);
             args.Add("-y \"" + output + "\"");
             return string.Join(" ", args);
         }
@@ -442,7 +442,7 @@ namespace FLEXConvertor
                 }
             }
 
-            args.Add("-movflags +faststart");
+            args.Add("-movflags " + MOVFLAGS);
             args.Add("-y \"" + output + "\"");
             return string.Join(" ", args);
         }

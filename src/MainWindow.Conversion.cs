@@ -250,11 +250,11 @@ namespace FLEXConvertor
                 if (zoomW < 2) zoomW = 2;
                 if (zoomH < 2) zoomH = 2;
                 
-                // d_pan is the chunk length in frames; e.g. 5 s at 30 fps gives 150, so the zoom
-                // moves by 0.1 across the chunk. The minimum of 1 avoids dividing by zero in the
-                // filter.
-                int d_pan = (int)Math.Round(chunkDuration * settings.FrameRate);
-                if (d_pan < 1) d_pan = 1;
+                // chunkFrames is the chunk length in frames; e.g. 5 s at 30 fps gives 150, so the
+                // zoom moves by 0.1 across the chunk. The minimum of 1 avoids dividing by zero in
+                // the filter.
+                int chunkFrames = (int)Math.Round(chunkDuration * settings.FrameRate);
+                if (chunkFrames < 1) chunkFrames = 1;
                 
                 // Zoompan limits: maximum supported width/height is 8192
                 int upW = zoomW * 2;
@@ -277,13 +277,13 @@ namespace FLEXConvertor
                 
                 if (zoomInDirection.Value)
                 {
-                    // Zoom-in goes from 1.0 to 1.1 over d_pan frames, and zoom-out from 1.1 to
-                    // 1.0, floored at 1.0. x and y keep the view centred.
-                    vfChain.Add($"zoompan=z='max(1.0,1.0+0.1*on/{d_pan})':x='round(iw/2-(iw/zoom/2))':y='round(ih/2-(ih/zoom/2))':d=1:s={zoomW}x{zoomH}:fps={settings.FrameRate}");
+                    // Zoom-in goes from 1.0 to 1.1 over chunkFrames frames, and zoom-out from 1.1
+                    // to 1.0, floored at 1.0. x and y keep the view centred.
+                    vfChain.Add($"zoompan=z='max(1.0,1.0+0.1*on/{chunkFrames})':x='round(iw/2-(iw/zoom/2))':y='round(ih/2-(ih/zoom/2))':d=1:s={zoomW}x{zoomH}:fps={settings.FrameRate}");
                 }
                 else
                 {
-                    vfChain.Add($"zoompan=z='max(1.0,1.1-0.1*on/{d_pan})':x='round(iw/2-(iw/zoom/2))':y='round(ih/2-(ih/zoom/2))':d=1:s={zoomW}x{zoomH}:fps={settings.FrameRate}");
+                    vfChain.Add($"zoompan=z='max(1.0,1.1-0.1*on/{chunkFrames})':x='round(iw/2-(iw/zoom/2))':y='round(ih/2-(ih/zoom/2))':d=1:s={zoomW}x{zoomH}:fps={settings.FrameRate}");
                 }
                 
                 if (settings.CropToFit)
@@ -466,12 +466,12 @@ namespace FLEXConvertor
                 }
 
                 var selectedItems = new System.Collections.Generic.List<(MediaFile, MediaFileRowItem)>();
-                foreach (MediaFileRowItem itemX in listViewMedia.SelectedItems)
+                foreach (MediaFileRowItem selectedRow in listViewMedia.SelectedItems)
                 {
-                    itemX.Status = "Ready";
+                    selectedRow.Status = "Ready";
                     // Each selected file is cloned before queuing, so edits made in the list
                     // during the batch do not reach the queued job.
-                    selectedItems.Add((itemX.MediaFile.Clone(), itemX));
+                    selectedItems.Add((selectedRow.MediaFile.Clone(), selectedRow));
                 }
 
                 var batchJob = new BatchConvertJob(selectedItems);

@@ -741,20 +741,20 @@ namespace FLEXConvertor
                 }
 
                 // 2. Check the parent directory
-                string? pareDir = Path.GetDirectoryName(baseDir.TrimEnd(Path.DirectorySeparatorChar));
-                if (!string.IsNullOrEmpty(pareDir))
+                string? parentDir = Path.GetDirectoryName(baseDir.TrimEnd(Path.DirectorySeparatorChar));
+                if (!string.IsNullOrEmpty(parentDir))
                 {
-                    localPath = Path.Combine(pareDir, exeName);
+                    localPath = Path.Combine(parentDir, exeName);
                     if (File.Exists(localPath))
                     {
                         return localPath;
                     }
 
                     // 3. Check the grandparent directory
-                    string? grandPareDir = Path.GetDirectoryName(pareDir);
-                    if (!string.IsNullOrEmpty(grandPareDir))
+                    string? grandparentDir = Path.GetDirectoryName(parentDir);
+                    if (!string.IsNullOrEmpty(grandparentDir))
                     {
-                        localPath = Path.Combine(grandPareDir, exeName);
+                        localPath = Path.Combine(grandparentDir, exeName);
                         if (File.Exists(localPath))
                         {
                             return localPath;
@@ -850,8 +850,8 @@ namespace FLEXConvertor
         {
             try
             {
-                string appDataDir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-                string sessionsDir = Path.Combine(appDataDir, "FLEXConvertor", "Sessions");
+                string documentsDir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+                string sessionsDir = Path.Combine(documentsDir, "FLEXConvertor", "Sessions");
                 if (!Directory.Exists(sessionsDir))
                 {
                     Directory.CreateDirectory(sessionsDir);
@@ -965,8 +965,8 @@ namespace FLEXConvertor
         {
             try
             {
-                string appDataDir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-                string sessionsDir = Path.Combine(appDataDir, "FLEXConvertor", "Sessions");
+                string documentsDir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+                string sessionsDir = Path.Combine(documentsDir, "FLEXConvertor", "Sessions");
                 if (!Directory.Exists(sessionsDir))
                 {
                     Directory.CreateDirectory(sessionsDir);
@@ -1005,7 +1005,7 @@ namespace FLEXConvertor
                                 foreach (var media in sessionData.MediaFiles)
                                 {
                                     mediaFiles.Add(media);
-                                    mediaRows.Add(new FLEXConvertor.MediaFileRowItem(media, this));
+                                    mediaRows.Add(new MediaFileRowItem(media, this));
                                 }
                             }
                             finally

@@ -208,8 +208,8 @@ namespace FLEXConvertor
                     // Integer halving then doubling always gives an even number, rounding odd
                     // results down by one.
                     w = (w / 2) * 2; // arrodonir a par
-                    int offsetH = (h / 2) * 2;
-                    string res = $"{w}x{offsetH}";
+                    int evenH = (h / 2) * 2;
+                    string res = $"{w}x{evenH}";
                     // Rounding can make two sizes collide, so duplicates are dropped.
                     if (!list.Contains(res))
                     {
@@ -223,8 +223,8 @@ namespace FLEXConvertor
                 {
                     int h = (int)Math.Round(w / ratio);
                     h = (h / 2) * 2; // a pair
-                    int offsetW = (w / 2) * 2;
-                    string res = $"{offsetW}x{h}";
+                    int evenW = (w / 2) * 2;
+                    string res = $"{evenW}x{h}";
                     if (!list.Contains(res))
                     {
                         list.Add(res);
@@ -244,13 +244,13 @@ namespace FLEXConvertor
 
                 // Audio has no picture, so only videos and images decide the output ratio and
                 // size.
-                var standardMedia = mediaFiles?.Where(m => m.MediaType == "Video" || m.MediaType == "Image")?.ToList() ?? new List<MediaFile>();
-                if (standardMedia.Count > 0)
+                var visualMedia = mediaFiles?.Where(m => m.MediaType == "Video" || m.MediaType == "Image")?.ToList() ?? new List<MediaFile>();
+                if (visualMedia.Count > 0)
                 {
                     bool allSameRatio = true;
-                    double firstRatio = GetEffectiveRatio(standardMedia[0]);
+                    double firstRatio = GetEffectiveRatio(visualMedia[0]);
 
-                    foreach (var mf in standardMedia)
+                    foreach (var mf in visualMedia)
                     {
                         double r = GetEffectiveRatio(mf);
                         // Ratios are compared with the same 0.01 tolerance as GetAspectRatioName.
@@ -264,8 +264,8 @@ namespace FLEXConvertor
                     }
 
                     bool allSameRes = true;
-                    var firstSize = GetEffectiveSize(standardMedia[0]);
-                    foreach (var mf in standardMedia)
+                    var firstSize = GetEffectiveSize(visualMedia[0]);
+                    foreach (var mf in visualMedia)
                     {
                         var size = GetEffectiveSize(mf);
                         if (size.Width != firstSize.Width || size.Height != firstSize.Height)
@@ -523,7 +523,7 @@ namespace FLEXConvertor
             int imageCount = 0;
             int audioCount = 0;
 
-            var imageDurationsList = new List<double>();
+            var visualDurationsList = new List<double>();
             var audioDurationsList = new List<double>();
 
             foreach (var mf in _mediaFiles)
@@ -532,7 +532,7 @@ namespace FLEXConvertor
                 {
                     double dur = imgDur;
                     totalVideoSec += dur;
-                    imageDurationsList.Add(dur);
+                    visualDurationsList.Add(dur);
                     imageCount++;
                 }
                 else if (mf.MediaType == "Video")
@@ -574,7 +574,7 @@ namespace FLEXConvertor
                     videoCount++;
                     // Both videos and images go into this list, because crossfades overlap every
                     // visual clip whatever its type.
-                    imageDurationsList.Add(vDur); // Videos are visual clips for crossfade
+                    visualDurationsList.Add(vDur); // Videos are visual clips for crossfade
                 }
                 else if (mf.MediaType == "Audio")
                 {
@@ -602,9 +602,9 @@ namespace FLEXConvertor
                     xf = val;
                 }
 
-                if (imageDurationsList.Count > 0)
+                if (visualDurationsList.Count > 0)
                 {
-                    double minDur = imageDurationsList.Min();
+                    double minDur = visualDurationsList.Min();
                     // The crossfade is capped at half the shortest clip, so no clip is consumed by
                     // its two neighbours. For clips of 4, 10 and 6 s with a 3 s crossfade, the cap
                     // is 2 s; two overlaps then give 20 − 4 = 16 s.

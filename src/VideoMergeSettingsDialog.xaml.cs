@@ -39,7 +39,7 @@ namespace FLEXConvertor
             return closest;
         }
 
-        public static System.Drawing.Size GetEffectiveSize(FLEXConvertor.MediaFile mf)
+        public static System.Drawing.Size GetEffectiveSize(MediaFile mf)
         {
             // The crop size replaces the original only when both crop dimensions are positive. A
             // crop with only one dimension set is ignored.
@@ -57,7 +57,7 @@ namespace FLEXConvertor
             return new System.Drawing.Size(w, h);
         }
 
-        public static double GetEffectiveRatio(FLEXConvertor.MediaFile mf)
+        public static double GetEffectiveRatio(MediaFile mf)
         {
             var size = GetEffectiveSize(mf);
             // A zero or negative height falls back to the 16:9 ratio, which avoids dividing by
@@ -116,18 +116,18 @@ namespace FLEXConvertor
         private static List<string> GenerateResolutionsForRatio(double ratio)
         {
             var list = new List<string>();
-            int[] candidateLShorts = { 2160, 1440, 1080, 720, 480, 360 };
+            int[] shortSides = { 2160, 1440, 1080, 720, 480, 360 };
 
             if (ratio >= 1.0)
             {
-                foreach (var lShort in candidateLShorts)
+                foreach (var shortSide in shortSides)
                 {
-                    int w = (int)Math.Round(lShort * ratio);
+                    int w = (int)Math.Round(shortSide * ratio);
                     // Rounds down to an even number, since many video encoders reject odd frame
                     // dimensions. For example, 21:9 with a short side of 480 gives 1120x480, and
                     // 9:16 with 1080 gives 1080x1920.
                     w = (w / 2) * 2;
-                    int h = (lShort / 2) * 2;
+                    int h = (shortSide / 2) * 2;
                     string res = $"{w}x{h}";
                     // Different short sides can round to the same string, so duplicates are
                     // skipped. The list can therefore have fewer than six entries, which is why
@@ -140,11 +140,11 @@ namespace FLEXConvertor
             }
             else
             {
-                foreach (var lShort in candidateLShorts)
+                foreach (var shortSide in shortSides)
                 {
-                    int h = (int)Math.Round(lShort / ratio);
+                    int h = (int)Math.Round(shortSide / ratio);
                     h = (h / 2) * 2;
-                    int w = (lShort / 2) * 2;
+                    int w = (shortSide / 2) * 2;
                     string res = $"{w}x{h}";
                     if (!list.Contains(res))
                     {
@@ -162,7 +162,7 @@ namespace FLEXConvertor
         private string _originalRatioName = null;
         private bool _updatingChecks = false;
 
-        public VideoMergeSettingsDialog(List<FLEXConvertor.MediaFile> mediaFiles, bool hasTrimmed, bool hasImages, bool hasVideoTrimmed, bool hasVideos)
+        public VideoMergeSettingsDialog(List<MediaFile> mediaFiles, bool hasTrimmed, bool hasImages, bool hasVideoTrimmed, bool hasVideos)
         {
             InitializeComponent();
 
@@ -180,7 +180,7 @@ namespace FLEXConvertor
             this.Loaded += (s, e) => App.RegisterMouseWheelSupport(this);
         }
 
-        private void InitializeRatioAndResolution(List<FLEXConvertor.MediaFile> mediaFiles)
+        private void InitializeRatioAndResolution(List<MediaFile> mediaFiles)
         {
             // This flag makes cmbAspectRatio_SelectionChanged ignore the selection changes made
             // below. Without it, those changes would rebuild the resolution list and lose the
@@ -191,7 +191,7 @@ namespace FLEXConvertor
                 string ratioName = "16:9";
                 string selectRes = "1920x1080";
 
-                var visualFiles = mediaFiles?.Where(m => m.MediaType == "Video" || m.MediaType == "Image").ToList() ?? new List<FLEXConvertor.MediaFile>();
+                var visualFiles = mediaFiles?.Where(m => m.MediaType == "Video" || m.MediaType == "Image").ToList() ?? new List<MediaFile>();
 
                 if (visualFiles.Count > 0)
                 {

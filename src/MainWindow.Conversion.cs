@@ -272,8 +272,7 @@ namespace FLEXConvertor
                 
                 // zoompan runs on planar RGB here; the final format filter converts back to the
                 // output pixel format.
-                var zoompanFilter = $"scale={upW}:{upH}:flags=lanczos,format=gbrp";
-                vfChain.Add(zoompanFilter);
+                vfChain.Add($"scale={upW}:{upH}:flags=lanczos,format=gbrp");
                 
                 if (zoomInDirection.Value)
                 {
@@ -671,7 +670,7 @@ namespace FLEXConvertor
                 // A quality of 0 read back from the file is treated as unknown, and the chosen
                 // quality is used instead.
                 uint curQ = fin.Quality; if (curQ == 0) curQ = bestQuality;
-                uint startQ = (uint)(curQ > 10 ? curQ - 2 : 10);
+                uint startQ = curQ > 10 ? curQ - 2 : 10;
                 // Steps down by 2 from just below the current quality and stops at 5 at the
                 // latest. The loop variable is unsigned, so the bound of 5 also stops q from
                 // wrapping below zero.
@@ -732,10 +731,9 @@ namespace FLEXConvertor
             {
                 try
                 {
-                    string prefix = "Converting";
                     UpdateStatus("Converting 0% | " + GetStatusDisplayName(mf));
                     string argsGpu = CommandBuilder.BuildFFmpegArgs(job, outputPath, _gpuVideoEncoder);
-                    await RunFFmpegWithProgressAsync(argsGpu, token, mf, 0, 100, prefix, null);
+                    await RunFFmpegWithProgressAsync(argsGpu, token, mf, 0, 100, "Converting", null);
                     return; // GPU success!
                 }
                 catch (OperationCanceledException)

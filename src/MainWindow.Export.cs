@@ -192,7 +192,6 @@ namespace FLEXConvertor
                 int selectedQuality = 80;
                 if (!int.TryParse(mf.OutputQuality ?? "80", out selectedQuality)) selectedQuality = 80;
 
-                await HasAlphaChannel(mf.FilePath);
                 string rotateFlip = mf.OutputRotateFlip ?? "None";
                 string rotation = "None";
                 bool flipH = false;

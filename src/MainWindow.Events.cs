@@ -14,15 +14,15 @@ namespace FLEXConvertor
         // --- Apply settings to selected media rows ---
         private void ApplySettingsToSelectedMedia()
         {
-            // *** 1. Проверяем, не подавлены ли обработчики SelectionChanged ***
+            // Skip while the SelectionChanged handlers are suppressed.
             if (_suppressSelectionEvent) return;
 
-            // *** 2. Убедимся, что все необходимые UI элементы инициализированы ***
+            // Make sure every UI element used below has been created.
             if (cmbOutputFormat == null || cbQuality == null || cbFps == null || cbRatio == null ||
                 cbRotate == null || cbFlip == null || cbPercentage == null || chkCustomHeight == null ||
                 txtHeight == null || chkTargetSize == null || txtTargetSize == null || cbTargetSizeUnit == null)
             {
-                // Если какие-то элементы не найдены, выходим, чтобы избежать NullReferenceException
+                // If any element is missing, leave to avoid a NullReferenceException
                 return;
             }
 
@@ -167,7 +167,7 @@ namespace FLEXConvertor
                 }
             }
 
-            // 3. Применение настроек к выбранным строкам
+            // Apply the settings to the selected rows
             foreach (MediaFileRowItem item in listViewMedia.SelectedItems)
             {
                 // Every selected row receives the full set of current control values, not just the
@@ -190,11 +190,11 @@ namespace FLEXConvertor
                 row.OutputTargetSizeUnit = (cbTargetSizeUnit.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() ?? "MB";
             }
         
-            // Сохраняем значения для последующих проверок
+            // Save the values for the next comparisons
             SaveCurrentUIValues();
 
             // The preview runs after the rows are written, so it reflects the new settings.
-            UpdateNewSizePreview(); // Обновление превью после применения настроек
+            UpdateNewSizePreview(); // Refresh the preview after applying the settings
         }
 
 
@@ -205,7 +205,7 @@ namespace FLEXConvertor
             // selected, the controls keep whatever they show.
             MediaFileRowItem row = null;
 
-            // *** 1. Проверяем, выбран ли ровно один элемент ***
+            // Check that exactly one item is selected
             if (listViewMedia.SelectedItems.Count == 1)
             {
                 // If the selected object is not a MediaFileRowItem, nothing is loaded and the
@@ -213,14 +213,14 @@ namespace FLEXConvertor
                 row = listViewMedia.SelectedItem as MediaFileRowItem;
                 if (row != null)
                 {
-                    // *** 2. Подавляем обработчики SelectionChanged ДО любой манипуляции с UI ***
+                    // Suppress the SelectionChanged handlers BEFORE touching any UI
                     _suppressSelectionEvent = true;
 
                     // Empty stored values leave the matching control unchanged. For those fields,
                     // the control keeps the previous file's value rather than resetting.
                     var media = row.MediaFile;
 
-                    // *** 3. Устанавливаем значения всех UI полей из MediaFile объекта ***
+                    // Set every UI field from the MediaFile object
                     // Output Format
                     if (!string.IsNullOrEmpty(media.OutputFormat))
                         cmbOutputFormat.SelectedItem = media.OutputFormat;
@@ -249,7 +249,7 @@ namespace FLEXConvertor
                     // Rotate & Flip
                     if (!string.IsNullOrEmpty(media.OutputRotateFlip))
                     {
-                        // Распарсиваем строку RotateFlip
+                        // Parse the RotateFlip string
                         string rotateVal = "None";
                         // This uses the same substring parsing as the cancel path in
                         // ApplySettingsToSelectedMedia. Both must change together with the format
@@ -282,7 +282,7 @@ namespace FLEXConvertor
                     }
                     else
                     {
-                        // Сброс к индексу, если нет сохраненных значений
+                        // Reset to the first item when nothing is saved
                         cbRotate.SelectedIndex = 0;
                         cbFlip.SelectedIndex = 0;
                     }
@@ -324,7 +324,7 @@ namespace FLEXConvertor
                     }
                     else
                     {
-                        // Если в свойстве MediaFile нет сохраненного значения, выбираем "MB" по умолчанию
+                        // With no value saved in the MediaFile, "MB" is selected by default
                         foreach (System.Windows.Controls.ComboBoxItem item in cbTargetSizeUnit.Items)
                         {
                             if (item.Content.ToString() == "MB")
@@ -346,7 +346,7 @@ namespace FLEXConvertor
                     _suppressSelectionEvent = false;
                 }
             }
-            // Если не один элемент выбран (0 или > 1), то UI остается в своем текущем состоянии.
+            // With other than one item selected (0 or > 1), the UI stays as it is.
         }
 
 
@@ -360,7 +360,7 @@ namespace FLEXConvertor
 
                 if (selectedItems.Count == 1)
                 {
-                    // Один файл выбран - показываем подходящие форматы
+                    // One file selected: show the formats that suit it
                     var mediaType = selectedItems[0].MediaFile.MediaType;
                     // A single file gets the full list for its own type. An unrecognised type
                     // falls to the default branch and gets every format.
@@ -368,12 +368,12 @@ namespace FLEXConvertor
                 }
                 else if (selectedItems.Count > 1)
                 {
-                    // Несколько файлов выбраны - показываем только общие форматы
+                    // Several files selected: show only the formats they share
                     DetermineCompatibleFormatsForMultipleSelection();
                 }
                 else
                 {
-                    // Ничего не выбрано - показываем все форматы
+                    // Nothing selected: show every format
                     UpdateFormatListForMediaType("All");
                 }
             }
@@ -410,7 +410,7 @@ namespace FLEXConvertor
                         formats = new List<string> { "MP3", "WAV" };
                         break;
                     default:
-                        // Показываем все форматы
+                        // Show every format
                         formats = new List<string>
                         {
                             "MP4", "MOV", "AVI", "MKV", "GIF", "PNG Sequence",
@@ -420,7 +420,7 @@ namespace FLEXConvertor
                         break;
                 }
 
-                // Добавляем соответствующие форматы
+                // Add the matching formats
                 foreach (var format in formats)
                 {
                     // Order here is display order. Index 0, the first entry, becomes the fallback
@@ -430,7 +430,7 @@ namespace FLEXConvertor
 
                 cmbOutputFormat.IsEnabled = true;
 
-                // Восстанавливаем выбранный формат, если он есть в списке
+                // Restore the selected format if the list has it
                 if (!string.IsNullOrEmpty(currentFormat) && formats.Contains(currentFormat))
                 {
                     // A previous choice survives a type change only if the new list also contains
@@ -487,7 +487,7 @@ namespace FLEXConvertor
 
                 }
 
-                // Определяем подходящие форматы
+                // Work out the suitable formats
                 List<string> compatibleFormats = new List<string>();
 
                 if (allImages && !allVideos && !allAudios)
@@ -504,23 +504,23 @@ namespace FLEXConvertor
                 }
                 else if (allVideos && allAudios && !allImages)
                 {
-                    // Для смешанных аудио/видео файлов оставляем только аудио форматы
+                    // Mixed audio and video files keep only the audio formats
                     compatibleFormats = new List<string> { "MP3", "WAV" };
                 }
-                // Если есть смешанные типы - не добавляем никакие форматы
+                // Any other mix of types adds no format
 
-                // Добавляем совместимые форматы
+                // Add the compatible formats
                 foreach (var format in compatibleFormats)
                 {
                     cmbOutputFormat.Items.Add(format);
                 }
 
-                // Устанавливаем доступность и выбор формата
+                // Set whether the format list is enabled and what it selects
                 if (compatibleFormats.Count > 0)
                 {
                     cmbOutputFormat.IsEnabled = true;
 
-                    // Восстанавливаем выбранный формат, если он возможен
+                    // Restore the selected format if it is still possible
                     if (!string.IsNullOrEmpty(currentFormat) && compatibleFormats.Contains(currentFormat))
                     {
                         cmbOutputFormat.SelectedItem = currentFormat;
@@ -535,7 +535,7 @@ namespace FLEXConvertor
                 }
                 else
                 {
-                    // Нет совместимых форматов
+                    // No compatible formats
                     cmbOutputFormat.IsEnabled = false;
                 }
 

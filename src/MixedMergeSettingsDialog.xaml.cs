@@ -37,19 +37,19 @@ namespace FLEXConvertor
 
             InitializeComponent();
 
-            // Muestra info de Duration por imagen solo si hay imágenes
+            // Show the per-image duration only when there are images
             panelImageDuration.Visibility = _hasImages ? Visibility.Visible : Visibility.Collapsed;
 
-            // Habilitar botón mute solo si hay videos
+            // Enable the mute box only when there are videos
             chkMuteVideoAudio.IsEnabled = _hasVideos;
             if (!_hasVideos) chkMuteVideoAudio.IsChecked = false;
 
-            // Usar trac menor solo si se puede (existen trimmed)
+            // Offer the trimmed-only merge only when something is trimmed
             chkMergeTrimmed.Visibility = hasTrimmed ? Visibility.Visible : Visibility.Collapsed;
             if (hasTrimmed)
                 chkMergeTrimmed.IsChecked = true;
 
-            // Auto-trim solo si hay vídeos sin trim
+            // Auto-trim only when there are videos and none of them is trimmed
             panelAutoTrim.Visibility = (hasVideoTrimmed || !_hasVideos) ? Visibility.Collapsed : Visibility.Visible;
 
             InitializeRatioAndResolution(mediaFiles);
@@ -139,7 +139,7 @@ namespace FLEXConvertor
 
             double ratio = (double)width / height;
 
-            // Primero intentamos buscar un ratio estándar cercano
+            // First look for a nearby standard ratio
             foreach (var stdRatio in StandardRatios)
             {
                 // The 0.01 tolerance absorbs near-standard sizes. For example, 1366x768 (1.7786)
@@ -150,12 +150,12 @@ namespace FLEXConvertor
                 }
             }
 
-            // Simplificar fracción
+            // Reduce the fraction
             int divisor = GetGcd(width, height);
             int simpleW = width / divisor;
             int simpleH = height / divisor;
 
-            // Si los números son muy grandes, devolvemos decimal
+            // If the numbers are too large, return a decimal
             if (simpleW > 50 || simpleH > 50)
             {
                 return $"{ratio:F2}:1";
@@ -164,7 +164,7 @@ namespace FLEXConvertor
             return $"{simpleW}:{simpleH}";
         }
 
-        // Diccionario de resoluciones sugeridas por ratio
+        // Suggested resolutions for each ratio
         private static readonly Dictionary<string, List<string>> RatioToResolutions = new()
         {
             { "16:9", new List<string> { "3840x2160", "2560x1440", "1920x1080", "1280x720", "854x480", "640x360" } },
@@ -175,7 +175,7 @@ namespace FLEXConvertor
             { "21:9", new List<string> { "5120x2160", "3440x1440", "2560x1080", "1680x720" } }
         };
 
-        // Ratios estándar disponibles en el selector
+        // Standard ratios offered in the selector
         private static readonly (string Name, double Ratio)[] StandardRatios = new[]
         {
             ("16:9", 16.0 / 9.0),
@@ -194,11 +194,11 @@ namespace FLEXConvertor
         private static List<string> GenerateResolutionsForRatio(double ratio)
         {
             var list = new List<string>();
-            // Define heights comunes estándar y proporcionales
+            // Common standard heights
             int[] standardHeights = { 2160, 1440, 1080, 720, 480, 360 };
 
-            // Si el ratio es mayor que 1 (panorámico), usamos el height como base para calcular el width
-            // Si el ratio es menor que 1 (vertical), usamos el width como base para calcular el height
+            // A ratio of 1 or more (landscape) computes the width from the height as its base;
+            // a ratio below 1 (portrait) computes the height from the width.
 
             if (ratio >= 1.0)
             {
@@ -207,7 +207,7 @@ namespace FLEXConvertor
                     int w = (int)Math.Round(h * ratio);
                     // Integer halving then doubling always gives an even number, rounding odd
                     // results down by one.
-                    w = (w / 2) * 2; // arrodonir a par
+                    w = (w / 2) * 2; // round to even
                     int evenH = (h / 2) * 2;
                     string res = $"{w}x{evenH}";
                     // Rounding can make two sizes collide, so duplicates are dropped.
@@ -222,7 +222,7 @@ namespace FLEXConvertor
                 foreach (var w in standardHeights)
                 {
                     int h = (int)Math.Round(w / ratio);
-                    h = (h / 2) * 2; // a pair
+                    h = (h / 2) * 2; // round to even
                     int evenW = (w / 2) * 2;
                     string res = $"{evenW}x{h}";
                     if (!list.Contains(res))
@@ -317,7 +317,7 @@ namespace FLEXConvertor
                     }
                 }
 
-                // Seleccionar la relación de aspecto detectada
+                // Select the detected aspect ratio
                 bool ratioFound = false;
                 foreach (ComboBoxItem item in cmbAspectRatio.Items)
                 {
@@ -333,7 +333,7 @@ namespace FLEXConvertor
                 // that it can still be shown as selected.
                 if (!ratioFound)
                 {
-                    // Si el ratio detectado no está en la lista, añadirlo temporalmente
+                    // If the detected ratio is not in the list, add it for now
                     var tempItem = new ComboBoxItem { Content = autoRatio };
                     cmbAspectRatio.Items.Add(tempItem);
                     cmbAspectRatio.SelectedItem = tempItem;
@@ -356,7 +356,7 @@ namespace FLEXConvertor
             if (cmbResolution == null) return;
             cmbResolution.Items.Clear();
 
-            // Si estamos volviendo al ratio original, auto-seleccionar la resolución original
+            // Switching back to the original ratio reselects the original resolution
             if (string.IsNullOrEmpty(selectRes) && ratioName == _originalRatioName)
             {
                 selectRes = _originalResolution;
@@ -370,7 +370,7 @@ namespace FLEXConvertor
             }
             else
             {
-                // Generar opciones proporcionales
+                // Generate proportional options
                 double ratio = 16.0 / 9.0;
                 var parts = ratioName.Split(':');
                 // A name that does not parse, or the decimal "x.xx:1" form, falls back to a 16:9
@@ -413,7 +413,7 @@ namespace FLEXConvertor
                 string? defaultRes = null;
                 if (RatioToResolutions.ContainsKey(ratioName))
                 {
-                    // Predeterminados estándar conocidos
+                    // Known standard defaults
                     defaultRes = ratioName switch
                     {
                         "16:9" => "1920x1080",
@@ -430,7 +430,7 @@ namespace FLEXConvertor
                 // choice made during initialization.
                 if (defaultRes == null && availableResolutions != null && availableResolutions.Count > 0)
                 {
-                    // Seleccionar la tercera opción generada (o la última si hay menos)
+                    // Select the third generated option (or the last if there are fewer)
                     int pickIdx = Math.Min(2, availableResolutions.Count - 1);
                     defaultRes = availableResolutions[pickIdx];
                 }
@@ -492,11 +492,11 @@ namespace FLEXConvertor
 
         public int GetQuality() => (int)sliderQuality.Value;
 
-        // Duración de imágenes
+        // Image duration
         public double ImageDuration => _hasImages ? sliderImageDuration.Value : 5.0;
         public bool ZoomEffect => _hasImages && chkZoomEffect.IsChecked == true;
 
-        // Audio/vídeo loop
+        // Audio/video loop
         public bool MuteVideoAudio => chkMuteVideoAudio.IsChecked == true;
 
         /// <summary>
@@ -506,7 +506,7 @@ namespace FLEXConvertor
         public bool LoopVideo => rbUseFullAudio.IsChecked == true;
         public bool LoopAudio => rbUseFullVideo.IsChecked == true;
 
-        // --- Actualizar duración total ---
+        // --- Update the total duration ---
         private void UpdateDurations()
         {
             if (lblTotalVideoDuration == null || lblTotalAudioDuration == null ||
@@ -548,7 +548,7 @@ namespace FLEXConvertor
                     {
                         if (mf.IsReverseTrim)
                         {
-                            // El recorte inverso elimina el tramo [start, end] y conserva el resto
+                            // A reverse trim removes the span [start, end] and keeps the rest
                             vDur = origDur - (end - start);
                         }
                         else
@@ -650,7 +650,7 @@ namespace FLEXConvertor
             lblTotalVideoDuration.Text = TimeSpan.FromSeconds(totalVideoSec).ToString(@"hh\:mm\:ss");
             lblTotalAudioDuration.Text = TimeSpan.FromSeconds(totalAudioSec).ToString(@"hh\:mm\:ss");
 
-            // Actualizar el texto de las opciones de duración según cuál sea menor
+            // Update the duration options' captions by which total is shorter
             if (rbUseFullVideo != null && rbUseFullAudio != null)
             {
                 // The radio captions say which side gets looped or trimmed, depending on which
@@ -668,14 +668,14 @@ namespace FLEXConvertor
             }
         }
 
-        // --- Eventos cambiados ---
+        // --- Change events ---
         private void sliderImageDuration_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
             => UpdateDurations();
 
         private void chkMergeTrimmed_Checked(object sender, RoutedEventArgs e) => UpdateDurations();
         private void chkMergeTrimmed_Unchecked(object sender, RoutedEventArgs e) => UpdateDurations();
 
-        // --- Overlaps/transiciones ---
+        // --- Overlaps/transitions ---
         public bool FadeIn => chkFadeIn.IsChecked == true;
         /// <summary>
         /// Duration text that does not parse counts as 1 s. The same rule applies to every fade and
@@ -750,7 +750,7 @@ namespace FLEXConvertor
         private void chkAutoTrim_Changed(object sender, RoutedEventArgs e) => UpdateDurations();
         private void sliderAutoTrim_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) => UpdateDurations();
 
-        // --- Botones ---
+        // --- Buttons ---
         private void btnAddToQueue_Click(object sender, RoutedEventArgs e)
         {
             // This must be set before DialogResult. Assigning DialogResult closes the dialog, and

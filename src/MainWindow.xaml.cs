@@ -24,7 +24,7 @@ namespace FLEXConvertor
 {
     public partial class MainWindow : Window
     {
-        #region Prompt Helpers
+        #region UI State Helpers
         /// <summary>
         /// Sets which format, resize, fps, quality and target-size controls can be used, based on
         /// how many media rows are selected and the output format chosen. Exceptions are logged and

@@ -1,10 +1,8 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using System.Windows.Media;
 
 namespace FLEXConvertor;

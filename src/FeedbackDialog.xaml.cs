@@ -1,10 +1,8 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 
 namespace FLEXConvertor;
 

@@ -194,15 +194,15 @@ namespace FLEXConvertor
         private static List<string> GenerateResolutionsForRatio(double ratio)
         {
             var list = new List<string>();
-            // Common standard heights
-            int[] standardHeights = { 2160, 1440, 1080, 720, 480, 360 };
+            // Common standard short sides: heights for landscape, widths for portrait
+            int[] shortSides = { 2160, 1440, 1080, 720, 480, 360 };
 
             // A ratio of 1 or more (landscape) computes the width from the height as its base;
             // a ratio below 1 (portrait) computes the height from the width.
 
             if (ratio >= 1.0)
             {
-                foreach (var h in standardHeights)
+                foreach (var h in shortSides)
                 {
                     int w = (int)Math.Round(h * ratio);
                     // Integer halving then doubling always gives an even number, rounding odd
@@ -219,7 +219,7 @@ namespace FLEXConvertor
             }
             else
             {
-                foreach (var w in standardHeights)
+                foreach (var w in shortSides)
                 {
                     int h = (int)Math.Round(w / ratio);
                     h = (h / 2) * 2; // round to even
